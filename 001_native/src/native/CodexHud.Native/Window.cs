@@ -70,11 +70,15 @@ namespace CodexHud.Native
         }
 
         protected override bool ShowWithoutActivation { get { return true; } }
+#if MONO
+        private int DeviceDpi => 96;
+#else
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             ApplyWindowMode(settings.Value<string>("viewMode") ?? "compact");
         }
+#endif
 
         private void ApplyRoundedRegion()
         {
