@@ -222,7 +222,11 @@ const App = (() => {
   function picture(st, image) {
     const img = h('img', { alt: image.name || '图片', class: 'loading' });
     if (!st.images.has(image.id)) st.images.set(image.id, api.readAll('/api/chat-images', { threadId: st.id, imageId: image.id }).then(f => URL.createObjectURL(f.blob)));
-    st.images.get(image.id).then(url => { img.src = url; img.className = ''; img.onclick = () => window.open(url, '_blank'); },
+    st.images.get(image.id).then(url => {
+      const el = document.scrollingElement, stick = el.scrollHeight - el.scrollTop - el.clientHeight < 120;
+      img.onload = () => { if (stick) el.scrollTop = el.scrollHeight; };
+      img.src = url; img.className = ''; img.onclick = () => window.open(url, '_blank');
+    },
       e => { st.images.delete(image.id); img.replaceWith(h('span', { class: 'notice' }, (image.name || '图片') + '：' + e.message)); });
     return img;
   }

@@ -14,7 +14,7 @@ namespace CodexHud.Native
 // app's chat threads (AppToolsService) into the same thread list.
 internal sealed class CodexService : ICodexService
 {
-    sealed class Pending { public long RpcId; public string RequestId, Method, ThreadId, TurnId; public JObject Params, Action; public Dictionary<string, JToken> Choices = new Dictionary<string, JToken>(); }
+    sealed class Pending { public long RpcId; public string RequestId, Method, ThreadId, TurnId; public JObject Action; public Dictionary<string, JToken> Choices = new Dictionary<string, JToken>(); }
     private readonly RuntimeDiscovery discovery = new RuntimeDiscovery();
     private readonly ProcessRpc rpc = new ProcessRpc();
     private readonly AppToolsService appTools;
@@ -31,6 +31,7 @@ internal sealed class CodexService : ICodexService
     private JObject state;
     private string accountKey, defaultModel;
     private bool online;
+    private int generation;
 
     public event Action<JObject> StateChanged;
     public event Action<string> QueueChanged;
@@ -76,7 +77,7 @@ internal sealed class CodexService : ICodexService
                 Update(s => { s["codexPath"] = path; s["connected"] = false; s["status"] = "OFFLINE"; s["statusDetail"] = failure.Message; });
                 throw failure;
             }
-            lock (gate) { online = true; pending.Clear(); activeTurns.Clear(); loaded.Clear(); }
+            lock (gate) { online = true; generation++; pending.Clear(); activeTurns.Clear(); loaded.Clear(); }
             try { defaultModel = (string)(await Request("config/read", new JObject()).ConfigureAwait(false))["config"]?["model"]; } catch { }
             Update(s =>
             {
@@ -171,8 +172,7 @@ internal sealed class CodexService : ICodexService
         foreach (JObject thread in (list["data"] as JArray ?? new JArray()).OfType<JObject>())
         {
             string id = (string)thread["id"]; Remember(thread);
-            string title = (string)thread["name"]; if (string.IsNullOrWhiteSpace(title)) { title = (string)thread["preview"]; }
-            rows.Add(new JObject { ["id"] = id, ["title"] = string.IsNullOrWhiteSpace(title) ? "新会话" : title, ["cwd"] = thread["cwd"], ["source"] = "codex", ["kind"] = "codex", ["mode"] = threadModes[id], ["status"] = PendingFor(id) != null ? "NEED ACTION" : CodexMapping.NormalizeStatus(thread["status"]), ["updatedAt"] = thread["updatedAt"] });
+            rows.Add(new JObject { ["id"] = id, ["title"] = Title(thread), ["cwd"] = thread["cwd"], ["source"] = "codex", ["kind"] = "codex", ["mode"] = threadModes[id], ["status"] = PendingFor(id) != null ? "NEED ACTION" : CodexMapping.NormalizeStatus(thread["status"]), ["updatedAt"] = thread["updatedAt"] });
         }
         if (string.IsNullOrEmpty(cursor) && appTools.IsAvailable)
         {
@@ -190,7 +190,7 @@ internal sealed class CodexService : ICodexService
         await EnsureAsync().ConfigureAwait(false);
         JObject thread;
         try { thread = (JObject)(await Request("thread/read", new JObject { ["threadId"] = id }).ConfigureAwait(false))["thread"]; }
-        catch (HudException error) when (error.StatusCode == 400) { return new JObject { ["thread"] = null, ["messages"] = new JArray() }; }
+        catch (HudException error) when (error.StatusCode == 400) { return new JObject { ["messages"] = new JArray() }; }
         Remember(thread);
         var page = await Request("thread/turns/list", Clean(new JObject { ["threadId"] = id, ["cursor"] = string.IsNullOrEmpty(cursor) ? null : cursor, ["limit"] = 20, ["sortDirection"] = "desc", ["itemsView"] = "full" })).ConfigureAwait(false);
         var turns = page["data"] as JArray ?? new JArray();
@@ -205,7 +205,7 @@ internal sealed class CodexService : ICodexService
             messages.Add(new JObject { ["id"] = turnId, ["kind"] = "turn", ["status"] = turn["status"], ["durationMs"] = duration });
         }
         history["messages"] = messages;
-        var row = (JObject)history["thread"]; row["kind"] = "codex"; row["mode"] = threadModes[id];
+        var row = (JObject)history["thread"]; row["kind"] = "codex"; row["mode"] = threadModes[id]; row["title"] = Title(thread);
         var action = PendingFor(id);
         if (action != null) { row["status"] = "NEED ACTION"; row["pendingAction"] = action.Action.DeepClone(); }
         return history;
@@ -214,20 +214,20 @@ internal sealed class CodexService : ICodexService
     private async Task<JObject> CreateThreadAsync(JObject args)
     {
         await EnsureAsync().ConfigureAwait(false);
-        string mode = (string)args["mode"] ?? "work", baseId = (string)args["baseThreadId"], cwd = null;
-        if (!string.IsNullOrEmpty(baseId)) { cwd = (string)(await InfoAsync(baseId).ConfigureAwait(false))?["cwd"]; }
-        var started = await Request("thread/start", Clean(new JObject { ["cwd"] = cwd, ["model"] = args["model"] }), 30000).ConfigureAwait(false);
+        string mode = (string)args["mode"] ?? "work", baseId = (string)args["baseThreadId"], cwd = (string)args["cwd"];
+        if (string.IsNullOrEmpty(cwd) && !string.IsNullOrEmpty(baseId)) { cwd = (string)(await InfoAsync(baseId).ConfigureAwait(false))?["cwd"]; }
+        var started = await Request("thread/start", Clean(new JObject { ["cwd"] = cwd, ["projectId"] = args["projectId"], ["model"] = args["model"] }), 30000).ConfigureAwait(false);
         string id = (string)started["thread"]?["id"];
         Remember(started);
         lock (gate) { loaded.Add(id); threadModes[id] = mode; }
         ThreadModeChanged?.Invoke(id, mode);
-        var sent = await SendAsync(id, new JObject { ["message"] = args["message"], ["attachments"] = args["attachments"], ["model"] = args["model"], ["effort"] = args["effort"], ["collaborationMode"] = args["collaborationMode"], ["skillNames"] = args["skillNames"] }).ConfigureAwait(false);
+        var sent = await SendAsync(id, new JObject { ["sendMode"] = "start", ["message"] = args["message"], ["attachments"] = args["attachments"], ["model"] = args["model"], ["effort"] = args["effort"], ["collaborationMode"] = args["collaborationMode"], ["skillNames"] = args["skillNames"] }).ConfigureAwait(false);
         return new JObject { ["threadId"] = id, ["turnId"] = sent["turnId"] };
     }
 
     private async Task<JObject> SendAsync(string id, JObject args)
     {
-        string sendMode = (string)args["sendMode"] ?? "start", turn = ActiveTurn(id);
+        string sendMode = (string)args["sendMode"], turn = ActiveTurn(id);
         var input = await InputAsync(id, args).ConfigureAwait(false);
         if (sendMode == "steer")
         {
@@ -235,7 +235,7 @@ internal sealed class CodexService : ICodexService
             var steered = await Request("turn/steer", new JObject { ["threadId"] = id, ["expectedTurnId"] = turn, ["input"] = input }).ConfigureAwait(false);
             return new JObject { ["turnId"] = steered["turnId"], ["delivery"] = "steer" };
         }
-        if (sendMode == "queue" && turn != null)
+        if (sendMode != "start" && turn != null) // "queue", or no mode: queue while a turn runs, start otherwise
         {
             string clientId = Guid.NewGuid().ToString("N");
             var added = await Request("thread/queue/add", new JObject { ["threadId"] = id, ["clientUserMessageId"] = clientId, ["input"] = input }).ConfigureAwait(false);
@@ -322,9 +322,9 @@ internal sealed class CodexService : ICodexService
         await EnsureAsync().ConfigureAwait(false);
         var info = await InfoAsync(id).ConfigureAwait(false) ?? new JObject();
         var models = new JArray(); var modes = new JArray(); var skills = new JArray();
-        try { foreach (JObject m in ((await Request("model/list", new JObject()).ConfigureAwait(false))["data"] as JArray ?? new JArray()).OfType<JObject>().Where(m => (bool?)m["hidden"] != true)) { models.Add(new JObject { ["id"] = m["id"], ["model"] = m["model"], ["displayName"] = m["displayName"], ["description"] = m["description"], ["isDefault"] = m["isDefault"], ["defaultEffort"] = m["defaultReasoningEffort"], ["efforts"] = new JArray((m["supportedReasoningEfforts"] as JArray ?? new JArray()).Select(e => e["reasoningEffort"])) }); } } catch { }
+        try { foreach (JObject m in ((await Request("model/list", new JObject()).ConfigureAwait(false))["data"] as JArray ?? new JArray()).OfType<JObject>().Where(m => (bool?)m["hidden"] != true)) { models.Add(new JObject { ["id"] = m["id"], ["model"] = m["model"], ["displayName"] = m["displayName"], ["description"] = m["description"], ["isDefault"] = m["isDefault"], ["defaultEffort"] = m["defaultReasoningEffort"], ["supportedReasoningEfforts"] = new JArray((m["supportedReasoningEfforts"] as JArray ?? new JArray()).Select(e => e["reasoningEffort"])) }); } } catch { }
         try { foreach (JObject m in ((await Request("collaborationMode/list", new JObject()).ConfigureAwait(false))["data"] as JArray ?? new JArray()).OfType<JObject>()) { modes.Add(new JObject { ["name"] = m["name"], ["mode"] = m["mode"] }); } } catch { }
-        try { foreach (var s in await SkillsAsync((string)info["cwd"]).ConfigureAwait(false)) { skills.Add(new JObject { ["name"] = s["name"], ["description"] = s["interface"]?["shortDescription"] ?? s["shortDescription"] ?? s["description"] }); } } catch { }
+        try { foreach (var s in await SkillsAsync((string)info["cwd"]).ConfigureAwait(false)) { skills.Add(new JObject { ["name"] = s["name"], ["description"] = (s["interface"] as JObject)?["shortDescription"] ?? s["shortDescription"] ?? s["description"] }); } } catch { }
         var current = new JObject { ["model"] = info["model"] ?? defaultModel ?? models.FirstOrDefault(m => (bool?)m["isDefault"] == true)?["model"], ["effort"] = info["effort"], ["collaborationMode"] = "default" };
         return new JObject { ["models"] = models, ["skills"] = skills, ["collaborationModes"] = modes, ["current"] = current, ["capabilities"] = new JObject { ["steer"] = true, ["queue"] = true, ["interrupt"] = true, ["attachments"] = true, ["skills"] = skills.Count > 0, ["collaborationMode"] = modes.Count > 0 } };
     }
@@ -352,6 +352,11 @@ internal sealed class CodexService : ICodexService
     }
 
     private void OnMessage(JObject message)
+    {
+        try { Handle(message); } catch { }
+    }
+
+    private void Handle(JObject message)
     {
         string method = (string)message["method"]; var p = message["params"] as JObject ?? new JObject();
         string thread = (string)p["threadId"], turnId = (string)p["turnId"] ?? (string)p["turn"]?["id"];
@@ -395,7 +400,7 @@ internal sealed class CodexService : ICodexService
                     reply = replied.Remove(turnId) | (turn["items"] as JArray ?? new JArray()).Any(i => (string)i["type"] == "agentMessage" && !string.IsNullOrWhiteSpace((string)i["text"]));
                     foreach (var key in pending.Values.Where(r => r.TurnId == turnId).Select(r => r.RequestId).ToList()) { pending.Remove(key); }
                 }
-                string error = (string)turn["error"]?["message"];
+                string error = (string)(turn["error"] as JObject)?["message"];
                 Follow(thread, s =>
                 {
                     s["status"] = outcome == "completed" ? "DONE" : outcome == "failed" ? "ERROR" : "STOPPED";
@@ -424,25 +429,25 @@ internal sealed class CodexService : ICodexService
     private void OnServerRequest(JObject message, string method, JObject p)
     {
         long rpcId; if (!long.TryParse(message["id"].ToString(), out rpcId)) { return; }
-        string thread = (string)p["threadId"], requestId = rpcId.ToString();
-        var request = new Pending { RpcId = rpcId, RequestId = requestId, Method = method, ThreadId = thread, TurnId = (string)p["turnId"], Params = p };
+        string thread = (string)p["threadId"], requestId = generation + "-" + rpcId; // app-server ids restart with each process
+        var request = new Pending { RpcId = rpcId, RequestId = requestId, Method = method, ThreadId = thread, TurnId = (string)p["turnId"] };
         string type, detail, header, question; var options = new JArray();
         Action<string, string, JToken> choice = (label, name, result) => { options.Add(new JObject { ["label"] = label }); request.Choices[label] = result; if (name != null) { request.Choices[name] = result; } };
         switch (method)
         {
             case "item/commandExecution/requestApproval":
                 type = "command"; header = "命令审批"; question = "允许 Codex 运行此命令？";
-                detail = string.Join("\n", new[] { (string)p["command"], p["cwd"] == null ? null : "目录：" + p["cwd"], (string)p["reason"] }.Where(x => !string.IsNullOrEmpty(x)));
+                detail = string.Join("\n", new[] { (string)p["command"], string.IsNullOrEmpty((string)p["cwd"]) ? null : "目录：" + p["cwd"], (string)p["reason"] }.Where(x => !string.IsNullOrEmpty(x)));
                 foreach (var decision in p["availableDecisions"] as JArray ?? new JArray("accept", "acceptForSession", "decline", "cancel"))
                 {
                     if (decision.Type == JTokenType.String) { string name = (string)decision; choice(name == "accept" ? "允许" : name == "acceptForSession" ? "本会话内允许" : name == "decline" ? "拒绝" : name == "cancel" ? "拒绝并停止" : name, name, new JObject { ["decision"] = name }); }
                     else if (decision["acceptWithExecpolicyAmendment"] != null) { choice("总是允许此类命令", null, new JObject { ["decision"] = decision.DeepClone() }); }
-                    else if (decision["applyNetworkPolicyAmendment"] != null) { var rule = decision["applyNetworkPolicyAmendment"]["network_policy_amendment"]; choice(((string)rule?["action"] == "deny" ? "总是禁止访问 " : "总是允许访问 ") + rule?["host"], null, new JObject { ["decision"] = decision.DeepClone() }); }
+                    else if (decision["applyNetworkPolicyAmendment"] != null) { var rule = decision["applyNetworkPolicyAmendment"]?["network_policy_amendment"] as JObject; choice(((string)rule?["action"] == "deny" ? "总是禁止访问 " : "总是允许访问 ") + rule?["host"], null, new JObject { ["decision"] = decision.DeepClone() }); }
                 }
                 break;
             case "item/fileChange/requestApproval":
                 type = "fileChange"; header = "文件修改审批"; question = "允许 Codex 修改文件？";
-                detail = string.Join("\n", new[] { (string)p["reason"] ?? "Codex 请求修改文件", p["grantRoot"] == null ? null : "目录：" + p["grantRoot"] }.Where(x => !string.IsNullOrEmpty(x)));
+                detail = string.Join("\n", new[] { (string)p["reason"] ?? "Codex 请求修改文件", string.IsNullOrEmpty((string)p["grantRoot"]) ? null : "目录：" + p["grantRoot"] }.Where(x => !string.IsNullOrEmpty(x)));
                 foreach (var name in new[] { "accept", "acceptForSession", "decline", "cancel" }) { choice(name == "accept" ? "允许" : name == "acceptForSession" ? "本会话内允许" : name == "decline" ? "拒绝" : "拒绝并停止", name, new JObject { ["decision"] = name }); }
                 break;
             case "item/permissions/requestApproval":
@@ -578,6 +583,7 @@ internal sealed class CodexService : ICodexService
     private Pending PendingFor(string thread) { lock (gate) { return pending.Values.FirstOrDefault(r => r.ThreadId == thread); } }
     private bool Waiting(string thread) { return PendingFor(thread) != null; }
     private static JObject NeedAction(Pending request) { return new JObject { ["id"] = request.RequestId, ["requestId"] = request.RequestId, ["threadId"] = request.ThreadId, ["type"] = request.Action["type"], ["detail"] = request.Action["detail"] }; }
+    private static string Title(JObject thread) { string title = (string)thread["name"]; if (string.IsNullOrWhiteSpace(title)) { title = ((string)thread["preview"] ?? "").Trim().Split('\n')[0]; } return string.IsNullOrWhiteSpace(title) ? "新会话" : title; }
     private static string Project(string cwd) { return string.IsNullOrEmpty(cwd) ? null : Path.GetFileName(cwd.TrimEnd('\\', '/')); }
     private static JObject Clean(JObject value) { foreach (var field in value.Properties().Where(f => f.Value.Type == JTokenType.Null).ToList()) { field.Remove(); } return value; }
     private void Emit(string type, JObject fields) { fields["type"] = type; fields["eventId"] = Guid.NewGuid().ToString("N"); Notification?.Invoke(fields); }
