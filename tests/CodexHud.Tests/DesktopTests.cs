@@ -42,7 +42,7 @@ namespace CodexHud.Tests
                 {
                     await hud.Post("/api/send", new JObject { ["threadId"] = id, ["message"] = "![shot](" + name + ")" });
                     var thread = await hud.WaitThread(id, t => t["messages"].Any(m => (string)m["role"] == "assistant" && m["images"] != null));
-                    Assert.Null(thread["imageCacheNotice"]);
+                    Assert.Null((string)thread["imageCacheNotice"]);
                     var image = thread["messages"].Last(m => m["images"] != null)["images"][0];
                     var served = await hud.Get("/api/chat-images?id=" + id + "&imageId=" + image["id"]);
                     Assert.Equal("image/jpeg", (string)served["mime"]);
@@ -70,7 +70,7 @@ namespace CodexHud.Tests
                 File.WriteAllText(Hud.DesktopFile, desktop.ToString());
                 await hud.Post("/api/desktop-refresh", new JObject());
                 var thread = await hud.Get("/api/thread?id=chat-images");
-                Assert.Null(thread["imageCacheNotice"]);
+                Assert.Null((string)thread["imageCacheNotice"]);
                 Assert.NotNull(thread["messages"].First(m => (string)m["id"] == "r1")["images"]);
                 var file = await hud.Get("/api/file?id=chat-images&path=" + Uri.EscapeDataString("sandbox:/mnt/data/report.csv"));
                 Assert.Equal("a,b\n1,2\n", Encoding.UTF8.GetString(Convert.FromBase64String((string)file["data"])));

@@ -32,6 +32,7 @@ internal sealed class CodexService : ICodexService
     private string accountKey, defaultModel;
     private bool online;
     private int generation;
+    private long desktopListedAt;
 
     public event Action<JObject> StateChanged;
     public event Action<string> QueueChanged;
@@ -159,7 +160,12 @@ internal sealed class CodexService : ICodexService
     {
         try { await EnsureAsync().ConfigureAwait(false); await ReadAccountAsync().ConfigureAwait(false); }
         catch (Exception error) { Update(s => { s["connected"] = false; s["status"] = "OFFLINE"; s["statusDetail"] = error.Message; }); }
-        if (appTools.IsAvailable) { await appTools.ListAsync(lifetime.Token).ConfigureAwait(false); }
+        if (appTools.IsAvailable)
+        {
+            long wait = desktopListedAt + 2100 - CodexMapping.Now; // AppToolsService answers its last list for 2 s
+            if (wait > 0) { await Task.Delay((int)wait).ConfigureAwait(false); }
+            await DesktopListAsync().ConfigureAwait(false);
+        }
         Update(null, true);
         return State;
     }
@@ -176,7 +182,7 @@ internal sealed class CodexService : ICodexService
         }
         if (string.IsNullOrEmpty(cursor) && appTools.IsAvailable)
         {
-            foreach (JObject row in (await appTools.ListAsync(lifetime.Token).ConfigureAwait(false) ?? new JArray()).OfType<JObject>().Where(r => (string)r["kind"] == "chatgpt"))
+            foreach (JObject row in (await DesktopListAsync().ConfigureAwait(false) ?? new JArray()).OfType<JObject>().Where(r => (string)r["kind"] == "chatgpt"))
             {
                 rows.Add(new JObject { ["id"] = row["id"], ["title"] = row["title"] ?? row["name"] ?? row["preview"] ?? "聊天", ["cwd"] = row["cwd"], ["source"] = "chatgpt", ["kind"] = "chatgpt", ["mode"] = "chatgpt", ["status"] = CodexMapping.NormalizeStatus(row["status"]), ["updatedAt"] = row["updatedAt"] });
             }
@@ -190,9 +196,11 @@ internal sealed class CodexService : ICodexService
         await EnsureAsync().ConfigureAwait(false);
         JObject thread;
         try { thread = (JObject)(await Request("thread/read", new JObject { ["threadId"] = id }).ConfigureAwait(false))["thread"]; }
-        catch (HudException error) when (error.StatusCode == 400) { return new JObject { ["messages"] = new JArray() }; }
+        catch (HudException error) when (error.StatusCode == 400) { lock (gate) { if (!loaded.Contains(id)) { throw new HudException("会话不存在", 404); } } thread = new JObject { ["id"] = id }; } // just started, not yet readable
         Remember(thread);
-        var page = await Request("thread/turns/list", Clean(new JObject { ["threadId"] = id, ["cursor"] = string.IsNullOrEmpty(cursor) ? null : cursor, ["limit"] = 20, ["sortDirection"] = "desc", ["itemsView"] = "full" })).ConfigureAwait(false);
+        JObject page;
+        try { page = await Request("thread/turns/list", Clean(new JObject { ["threadId"] = id, ["cursor"] = string.IsNullOrEmpty(cursor) ? null : cursor, ["limit"] = 20, ["sortDirection"] = "desc", ["itemsView"] = "full" })).ConfigureAwait(false); }
+        catch (HudException error) when (error.StatusCode == 400 && string.IsNullOrEmpty(cursor)) { page = new JObject(); } // no turns before the first user message is written
         var turns = page["data"] as JArray ?? new JArray();
         var history = CodexMapping.History(new JObject { ["thread"] = thread, ["turns"] = turns, ["page"] = new JObject { ["order"] = "newest_first", ["nextCursor"] = page["nextCursor"] } }, id);
         var messages = new JArray();
@@ -438,7 +446,9 @@ internal sealed class CodexService : ICodexService
             case "item/commandExecution/requestApproval":
                 type = "command"; header = "命令审批"; question = "允许 Codex 运行此命令？";
                 detail = string.Join("\n", new[] { (string)p["command"], string.IsNullOrEmpty((string)p["cwd"]) ? null : "目录：" + p["cwd"], (string)p["reason"] }.Where(x => !string.IsNullOrEmpty(x)));
-                foreach (var decision in p["availableDecisions"] as JArray ?? new JArray("accept", "acceptForSession", "decline", "cancel"))
+                var decisions = p["availableDecisions"] as JArray ?? new JArray("accept", "acceptForSession", "decline", "cancel");
+                if (!decisions.Any(d => (string)(d as JValue) == "decline")) { decisions.Insert(decisions.Count(d => (string)(d as JValue) != "cancel"), "decline"); } // the app-server takes "decline" even when it does not list it
+                foreach (var decision in decisions)
                 {
                     if (decision.Type == JTokenType.String) { string name = (string)decision; choice(name == "accept" ? "允许" : name == "acceptForSession" ? "本会话内允许" : name == "decline" ? "拒绝" : name == "cancel" ? "拒绝并停止" : name, name, new JObject { ["decision"] = name }); }
                     else if (decision["acceptWithExecpolicyAmendment"] != null) { choice("总是允许此类命令", null, new JObject { ["decision"] = decision.DeepClone() }); }
@@ -573,10 +583,11 @@ internal sealed class CodexService : ICodexService
     private async Task<bool> IsChatAsync(string thread)
     {
         if (!appTools.IsAvailable || string.IsNullOrEmpty(thread)) { return false; }
-        if (appTools.Rows == null) { await appTools.ListAsync(lifetime.Token).ConfigureAwait(false); Update(null); }
+        if (appTools.Rows == null) { await DesktopListAsync().ConfigureAwait(false); Update(null); }
         return appTools.IsChat(thread);
     }
 
+    private async Task<JArray> DesktopListAsync() { var rows = await appTools.ListAsync(lifetime.Token).ConfigureAwait(false); desktopListedAt = CodexMapping.Now; return rows; }
     private async Task EnsureAsync() { if (!rpc.IsConnected) { await StartAsync().ConfigureAwait(false); } }
     private Task<JObject> Request(string method, JObject parameters, int timeoutMs = 15000) { return rpc.RequestAsync(method, parameters, timeoutMs, lifetime.Token); }
     private string ActiveTurn(string thread) { lock (gate) { return thread != null && activeTurns.TryGetValue(thread, out string turn) ? turn : null; } }
