@@ -53,13 +53,13 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string browserExecutableFolder, string userDataFolder) { BrowserExecutableFolder = browserExecutableFolder; UserDataFolder = userDataFolder; }
-        public string BrowserExecutableFolder { get; }
-        public string UserDataFolder { get; }
+        private CoreWebView2Environment(string userDataFolder) { UserDataFolder = userDataFolder; }
+        internal string UserDataFolder { get; }
 
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, object options = null)
+        // The browser folder is always null in CodexHud.Native: Debian's chromium on PATH is used.
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
-            return Task.FromResult(new CoreWebView2Environment(browserExecutableFolder, userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
         }
     }
 
@@ -87,8 +87,7 @@ namespace Microsoft.Web.WebView2.Core
 
         internal static async Task<CoreWebView2> StartAsync(CoreWebView2Environment environment, SynchronizationContext ui, Size size, Color background)
         {
-            string executable = environment.BrowserExecutableFolder == null ? "chromium" : Path.Combine(environment.BrowserExecutableFolder, "chromium");
-            DevTools devTools = await DevTools.StartAsync(executable, environment.UserDataFolder).ConfigureAwait(false);
+            DevTools devTools = await DevTools.StartAsync("chromium", environment.UserDataFolder).ConfigureAwait(false);
             try
             {
                 string target = (string)(await devTools.SendAsync("Target.createTarget", new JObject { ["url"] = "about:blank" }, false).ConfigureAwait(false))["targetId"];
@@ -195,19 +194,9 @@ namespace Microsoft.Web.WebView2.Core
         {
             switch (Path.GetExtension(path).ToLowerInvariant())
             {
-                case ".html": case ".htm": return "text/html; charset=utf-8";
-                case ".js": case ".mjs": return "text/javascript; charset=utf-8";
+                case ".html": return "text/html; charset=utf-8";
+                case ".js": return "text/javascript; charset=utf-8";
                 case ".css": return "text/css; charset=utf-8";
-                case ".json": return "application/json; charset=utf-8";
-                case ".svg": return "image/svg+xml";
-                case ".png": return "image/png";
-                case ".jpg": case ".jpeg": return "image/jpeg";
-                case ".gif": return "image/gif";
-                case ".webp": return "image/webp";
-                case ".ico": return "image/x-icon";
-                case ".woff2": return "font/woff2";
-                case ".woff": return "font/woff";
-                case ".ttf": return "font/ttf";
                 default: return "application/octet-stream";
             }
         }
@@ -359,11 +348,10 @@ namespace Microsoft.Web.WebView2.WinForms
             set { source = value; if (CoreWebView2 != null && value != null) CoreWebView2.Navigate(value.AbsoluteUri); }
         }
 
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             if (starting == null)
             {
-                environment = environment ?? await CoreWebView2Environment.CreateAsync();
                 starting = Core.CoreWebView2.StartAsync(environment, SynchronizationContext.Current, ClientSize, DefaultBackgroundColor);
             }
             CoreWebView2 core = await starting;

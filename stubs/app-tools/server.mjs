@@ -20,45 +20,43 @@ const save = state => { fs.writeFileSync(file + '.tmp', JSON.stringify(state, nu
 const find = (state, id) => { const t = (state.threads ?? []).find(x => x.id === id); if (!t) throw new Error(`Thread not found: ${id}`); return t; };
 const row = t => ({ id: t.id, title: t.title ?? '', kind: t.kind ?? 'codex', cwd: t.cwd ?? null, projectId: t.projectId ?? null, unread: !!t.unread, status: status(t) });
 const status = t => ({ type: (t.turns ?? []).at(-1)?.status === 'inProgress' ? 'active' : 'idle' });
-const schema = (props, required = []) => ({ type: 'object', properties: Object.fromEntries(props.map(([k, type]) => [k, { type }])), required });
 
 const tools = {
-  list_threads: { schema: schema([['limit', 'number']]), run: (a, s) => {
+  list_threads: { run: (a, s) => {
     const rows = (s.threads ?? []).slice(0, a.limit ?? 50);
     return { threads: rows.filter(t => !t.pinned).map(row), pinnedThreads: rows.filter(t => t.pinned).map(row) };
   } },
-  list_projects: { schema: schema([]), run: (a, s) => ({ projects: s.projects ?? [] }) },
-  read_thread: { schema: schema([['threadId', 'string'], ['turnLimit', 'number'], ['cursor', 'string'], ['includeOutputs', 'boolean'], ['maxOutputCharsPerItem', 'number']], ['threadId']), run: (a, s) => {
+  list_projects: { run: (a, s) => ({ projects: s.projects ?? [] }) },
+  read_thread: { run: (a, s) => {
     const t = find(s, a.threadId), turns = t.turns ?? [], end = a.cursor ? Number(a.cursor) : turns.length, start = Math.max(0, end - (a.turnLimit ?? 10));
     return { thread: row(t), turns: turns.slice(start, end).reverse(), page: { order: 'newest_first', nextCursor: start > 0 ? String(start) : null } };
   } },
-  send_message_to_thread: { schema: schema([['threadId', 'string'], ['prompt', 'string']], ['threadId', 'prompt']), run: (a, s) => {
+  send_message_to_thread: { run: (a, s) => {
     const t = find(s, a.threadId), id = `turn-${(t.turns ??= []).length + 1}`;
     t.turns.push({ id, status: 'completed', items: [{ type: 'userMessage', id: `${id}-user`, content: [{ type: 'text', text: a.prompt ?? '' }] }, { type: 'agentMessage', id: `${id}-agent`, text: `echo: ${a.prompt ?? ''}` }] });
     save(s); return { success: true, threadId: t.id, turnId: id };
   } },
-  navigate_to_codex_page: { schema: schema([['threadId', 'string']], ['threadId']), run: (a, s) => { find(s, a.threadId); s.navigatedTo = a.threadId; save(s); return { success: true }; } },
-  set_thread_read_state: { schema: schema([['threadId', 'string'], ['read', 'boolean'], ['source', 'string']], ['threadId']), run: (a, s) => { find(s, a.threadId).unread = a.read === false; save(s); return { success: true }; } },
+  navigate_to_codex_page: { run: (a, s) => { find(s, a.threadId); s.navigatedTo = a.threadId; save(s); return { success: true }; } },
+  set_thread_read_state: { run: (a, s) => { find(s, a.threadId).unread = a.read === false; save(s); return { success: true }; } },
 };
 
 function handle(msg) {
   switch (msg.method) {
     case 'initialize': return { protocolVersion: msg.params?.protocolVersion ?? '2024-11-05', capabilities: { tools: {} }, serverInfo: { name: 'codex-app-tools', version: 'stub' } };
-    case 'tools/list': return { tools: Object.entries(tools).map(([name, t]) => ({ name, description: `${name} (stand-in)`, inputSchema: t.schema })) };
+    case 'tools/list': return { tools: Object.keys(tools).map(name => ({ name })) };
     case 'tools/call': {
       const tool = tools[msg.params?.name];
       if (!tool) return { content: [{ type: 'text', text: `Unknown tool: ${msg.params?.name}` }], isError: true };
       try { return { content: [{ type: 'text', text: JSON.stringify(tool.run(msg.params.arguments ?? {}, load())) }] }; }
       catch (e) { return { content: [{ type: 'text', text: e.message }], isError: true }; }
     }
-    case 'ping': return {};
     default: throw Object.assign(new Error(`Method not found: ${msg.method}`), { code: -32601 });
   }
 }
 
 readline.createInterface({ input: process.stdin }).on('line', line => {
   if (!line.trim()) return;
-  let msg; try { msg = JSON.parse(line); } catch { return process.stdout.write(JSON.stringify({ jsonrpc: '2.0', id: null, error: { code: -32700, message: 'Parse error' } }) + '\n'); }
+  const msg = JSON.parse(line);
   if (msg.id === undefined || msg.id === null) return; // notifications (notifications/initialized, ...)
   let reply; try { reply = { jsonrpc: '2.0', id: msg.id, result: handle(msg) }; } catch (e) { reply = { jsonrpc: '2.0', id: msg.id, error: { code: e.code ?? -32603, message: e.message } }; }
   process.stdout.write(JSON.stringify(reply) + '\n');

@@ -7,15 +7,13 @@
 // Every response carries x-codex-primary-* / x-codex-secondary-* rate-limit headers: used percent = tokens counted so
 // far (input ~ body chars/4, output ~ item chars/4) over 500,000 (primary, 300 min) or 5,000,000 (secondary, 10080 min),
 // floored to an integer (the app-server's usedPercent is an int); reset-at = server start + window.
-// Usage: node server.mjs [--port N] [--codex-home DIR] [--log FILE]   (or STUB_MODEL_PORT; 0/absent = a free port)
-// Prints the port as stdout's first line. --codex-home writes DIR/config.toml naming this server as the model provider.
-// --log appends one JSON line per request ({n, url, last, reply}).
+// Usage: node server.mjs --codex-home DIR   (listens on a free port, printed as stdout's first line, and writes
+// DIR/config.toml naming this server as the model provider).
 import http from 'node:http';
 import fs from 'node:fs';
 import path from 'node:path';
 
-const arg = name => { const i = process.argv.indexOf(name); return i > 0 ? process.argv[i + 1] : undefined; };
-const port = Number(arg('--port') ?? process.env.STUB_MODEL_PORT ?? 0), home = arg('--codex-home'), log = arg('--log');
+const home = process.argv[process.argv.indexOf('--codex-home') + 1];
 const started = Math.floor(Date.now() / 1000), windows = { primary: [500000, 300], secondary: [5000000, 10080] };
 let counted = 0, seq = 0;
 
@@ -25,20 +23,17 @@ function plan(body) {
   if (last.type === 'function_call_output') {
     const out = typeof last.output === 'string' ? last.output : text(last.output?.content ?? last.output);
     const i = out.indexOf('Output:\n');
-    return { reply: 'ran: ' + (i >= 0 ? out.slice(i + 8) : out).trim(), last: out };
+    return { reply: 'ran: ' + (i >= 0 ? out.slice(i + 8) : out).trim() };
   }
   const user = [...input].reverse().find(x => x.type === 'message' && x.role === 'user');
   const said = text(user?.content).trim();
   let m = /^run:\s*([\s\S]+)$/.exec(said);
   if (m) {
-    const tools = (body.tools ?? []).map(t => t.name), cmd = m[1].trim(), justification = 'Stub model wants to run this command';
-    if (tools.includes('shell')) return { last: said, call: { name: 'shell', arguments: { command: ['bash', '-lc', cmd], sandbox_permissions: 'require_escalated', justification } } };
-    if (tools.includes('shell_command')) return { last: said, call: { name: 'shell_command', arguments: { command: cmd, sandbox_permissions: 'require_escalated', justification } } };
-    return { last: said, call: { name: 'exec_command', arguments: { cmd, sandbox_permissions: 'require_escalated', justification } } };
+    return { call: { name: 'exec_command', arguments: { cmd: m[1].trim(), sandbox_permissions: 'require_escalated', justification: 'Stub model wants to run this command' } } };
   }
   m = /^wait:\s*([\d.]+)\s*([\s\S]*)$/.exec(said);
-  if (m) return { last: said, delay: Number(m[1]) * 1000, reply: 'echo: ' + m[2].trim() };
-  return { last: said, reply: 'echo: ' + said };
+  if (m) return { delay: Number(m[1]) * 1000, reply: 'echo: ' + m[2].trim() };
+  return { reply: 'echo: ' + said };
 }
 
 function limits() {
@@ -63,7 +58,6 @@ const server = http.createServer((req, res) => {
       : { type: 'message', role: 'assistant', id: `msg_${n}`, content: [{ type: 'output_text', text: p.reply, annotations: [] }] };
     const usage = { input_tokens: Math.ceil(raw.length / 4), input_tokens_details: { cached_tokens: 0 }, output_tokens: Math.ceil(JSON.stringify(item).length / 4), output_tokens_details: { reasoning_tokens: 0 } };
     usage.total_tokens = usage.input_tokens + usage.output_tokens; counted += usage.total_tokens;
-    if (log) fs.appendFileSync(log, JSON.stringify({ n, url: req.url, last: p.last, reply: p.reply, call: p.call }) + '\n');
     res.writeHead(200, { 'content-type': 'text/event-stream', 'cache-control': 'no-cache', ...limits() });
     const send = ev => res.write(`event: ${ev.type}\ndata: ${JSON.stringify(ev)}\n\n`);
     send({ type: 'response.created', response: { id, status: 'in_progress' } });
@@ -81,11 +75,10 @@ const server = http.createServer((req, res) => {
   });
 });
 
-server.listen(port, '127.0.0.1', () => {
+server.listen(0, '127.0.0.1', () => {
   const actual = server.address().port;
-  if (home) {
-    fs.mkdirSync(home, { recursive: true });
-    fs.writeFileSync(path.join(home, 'config.toml'), `model = "stub-model"
+  fs.mkdirSync(home, { recursive: true });
+  fs.writeFileSync(path.join(home, 'config.toml'), `model = "stub-model"
 model_provider = "stub"
 approval_policy = "on-request"
 sandbox_mode = "workspace-write"
@@ -98,6 +91,5 @@ wire_api = "responses"
 request_max_retries = 0
 stream_max_retries = 0
 `);
-  }
   process.stdout.write(actual + '\n');
 });

@@ -1,17 +1,14 @@
 // Stand-in for the Codex HUD relay server (relay.php and its realtime socket /ws), which these machines cannot reach.
 // Written from RelayService's calls (device side) plus a plain phone side for tests and curl. State lives in memory.
 // Start: node stubs/relay/server.mjs [port]   (or RELAY_PORT; 0 = a free port). First stdout line: "listening <port>".
-// Env: RELAY_CLAIM_TTL (claim code seconds, 600), RELAY_HEARTBEAT_MS (15000), RELAY_REALTIME=0 (tickets disabled),
-//      RELAY_COMMAND_TIMEOUT_MS (how long phone_command waits for the device, 60000).
+// Env: RELAY_CLAIM_TTL (claim code seconds, 600).
 import http from 'node:http';
 import { randomBytes, timingSafeEqual } from 'node:crypto';
 import { WebSocketServer } from 'ws';
 
 const env = process.env;
 const claimTtl = Number(env.RELAY_CLAIM_TTL || 600);
-const heartbeatMs = Number(env.RELAY_HEARTBEAT_MS || 15000);
-const realtime = env.RELAY_REALTIME !== '0';
-const commandTimeout = Number(env.RELAY_COMMAND_TIMEOUT_MS || 60000);
+const heartbeatMs = 15000, commandTimeout = 60000;
 const devices = new Map();   // deviceId -> device
 const claims = new Map();    // code -> { deviceId, expiresAt (s) }
 const tickets = new Map();   // ticket -> { deviceId, expiresAt (ms) }
@@ -29,7 +26,6 @@ function deviceOf(req) {
   const [id, token] = split(req.headers['x-hud-device']);
   const device = id && devices.get(id);
   if (!device || !same(device.deviceToken, token)) throw fail(401, '设备未注册或凭据无效');
-  device.lastSeen = Date.now();
   return device;
 }
 // Phone identity: X-Hud-Pair: deviceId.phoneToken, or X-Hud-User: userId (+ deviceId in query or body).
@@ -74,7 +70,7 @@ const deviceActions = {
     let known = devices.get(id);
     if (known && !same(known.deviceToken, token)) throw fail(401, '设备凭据无效');
     if (!known) devices.set(id, known = { deviceId: id, deviceToken: token, ownerUserId: null, catalog: [], queue: [], pending: new Map(), grants: new Map(), grantVersion: 1, signals: [], notifications: [], sockets: new Set(), seq: 0 });
-    Object.assign(known, { phoneToken: body.phoneToken, label: String(body.label || '').slice(0, 100), accountProtocol: body.accountProtocol, lastSeen: Date.now() });
+    Object.assign(known, { phoneToken: body.phoneToken, label: String(body.label || '').slice(0, 100) });
     return { ok: true, deviceId: id, ownerUserId: known.ownerUserId };
   },
   poll(device) {
@@ -110,7 +106,6 @@ const deviceActions = {
     return { code, expiresAt };
   },
   'realtime-ticket'(device, body, req) {
-    if (!realtime) return { enabled: false };
     const ticket = hex(24);
     tickets.set(ticket, { deviceId: device.deviceId, expiresAt: Date.now() + 60000 });
     return { enabled: true, url: `ws://127.0.0.1:${server.address().port}/ws`, ticket, expiresIn: 60 };
@@ -146,7 +141,7 @@ const phoneActions = {
         device.pending.delete(id);
         device.queue = device.queue.filter(c => c.wire.id !== id);
         resolve(null);
-      }, Number(body.timeoutMs) || commandTimeout);
+      }, commandTimeout);
       const command = { wire, userId, done: value => { clearTimeout(timer); resolve(value); } };
       device.queue.push(command);
       device.pending.set(id, command);
@@ -177,20 +172,15 @@ const phoneActions = {
     notify(device, { type: 'device-updated' });
     return { ok: true, permission: permissionFor(device, body.userId, null) };
   },
-  device(phone) {
-    requireAccess(phone, false);
-    const { device } = phone;
-    return { deviceId: device.deviceId, label: device.label, ownerUserId: device.ownerUserId, lastSeen: device.lastSeen, realtime: device.sockets.size > 0 };
-  },
   catalog(phone) { requireAccess(phone, true); return { projects: phone.device.catalog }; },
-  signals(phone, body, url) { requireAccess(phone, false); const after = Number(url.searchParams.get('after') || 0); return { signals: phone.device.signals.filter(s => s.seq > after) }; },
-  notifications(phone, body, url) { requireAccess(phone, false); const after = Number(url.searchParams.get('after') || 0); return { events: phone.device.notifications.filter(e => e.seq > after) }; }
+  signals(phone) { requireAccess(phone, false); return { signals: phone.device.signals }; },
+  notifications(phone) { requireAccess(phone, false); return { events: phone.device.notifications }; }
 };
 
 function readBody(req) {
   return new Promise((resolve, reject) => {
-    const chunks = []; let size = 0;
-    req.on('data', chunk => { size += chunk.length; if (size > 2 * 1024 * 1024) { reject(fail(413, '请求内容过大')); req.destroy(); } else chunks.push(chunk); });
+    const chunks = [];
+    req.on('data', chunk => chunks.push(chunk));
     req.on('end', () => {
       const text = Buffer.concat(chunks).toString('utf8');
       try { const value = text ? JSON.parse(text) : {}; resolve(value && typeof value === 'object' && !Array.isArray(value) ? value : {}); }
@@ -209,7 +199,7 @@ const server = http.createServer(async (req, res) => {
     const body = req.method === 'POST' ? await readBody(req) : {};
     if (Object.hasOwn(deviceActions, action) && req.headers['x-hud-device'])
       return send(200, await deviceActions[action](action === 'register' ? null : deviceOf(req), body, req));
-    if (Object.hasOwn(phoneActions, action)) return send(200, await phoneActions[action](phoneOf(req, url, body), body, url));
+    if (Object.hasOwn(phoneActions, action)) return send(200, await phoneActions[action](phoneOf(req, url, body), body));
     throw Object.hasOwn(deviceActions, action) ? fail(401, '缺少 X-Hud-Device') : fail(400, '未知操作');
   } catch (error) {
     if (!res.headersSent) send(error.status || 500, { error: error.message });

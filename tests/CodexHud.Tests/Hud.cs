@@ -55,10 +55,10 @@ namespace CodexHud.Tests
         public Task<JObject> Get(string path, int status = 200) => Send(HttpMethod.Get, path, null, status);
         public Task<JObject> Post(string path, JObject body, int status = 200) => Send(HttpMethod.Post, path, body, status);
 
-        public async Task<JObject> Send(HttpMethod method, string path, JObject body, int status, string token = null)
+        public async Task<JObject> Send(HttpMethod method, string path, JObject body, int status)
         {
             var request = new HttpRequestMessage(method, "http://127.0.0.1:" + Port + path);
-            request.Headers.Add("X-Codex-Hud-Token", token ?? Token);
+            request.Headers.Add("X-Codex-Hud-Token", Token);
             if (body != null) request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
             using (var response = await client.SendAsync(request))
             {
@@ -78,20 +78,14 @@ namespace CodexHud.Tests
         }
 
         // A phone's command through the relay stand-in, as the pair code's holder or as a user of the relay.
-        public async Task<JObject> Phone(string method, string path, string user = null, JObject body = null, string pairCode = null)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:8787/relay.php?action=phone_command&deviceId=" + DeviceId);
-            request.Headers.Add(user == null ? "X-Hud-Pair" : "X-Hud-User", user ?? pairCode ?? (string)Runtime.RelayInfo["pairCode"]);
-            request.Content = new StringContent(new JObject { ["method"] = method, ["path"] = path, ["body"] = body }.ToString(), Encoding.UTF8, "application/json");
-            using (var response = await client.SendAsync(request)) { var answer = JObject.Parse(await response.Content.ReadAsStringAsync()); answer["relayStatus"] = (int)response.StatusCode; return answer; }
-        }
+        public Task<JObject> Phone(string method, string path, string user = null, JObject body = null, string pairCode = null) => Relay("phone_command", user, new JObject { ["method"] = method, ["path"] = path, ["body"] = body }, pairCode);
 
         public static string Texts(JObject thread) => string.Join("\n", (thread["messages"] as JArray ?? new JArray()).Select(m => (string)m["text"]));
 
-        public async Task<JObject> Relay(string action, string user, JObject body)
+        public async Task<JObject> Relay(string action, string user, JObject body, string pairCode = null)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:8787/relay.php?action=" + action + "&deviceId=" + DeviceId) { Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json") };
-            request.Headers.Add("X-Hud-User", user);
+            request.Headers.Add(user == null ? "X-Hud-Pair" : "X-Hud-User", user ?? pairCode ?? (string)Runtime.RelayInfo["pairCode"]);
             using (var response = await client.SendAsync(request)) { var answer = JObject.Parse(await response.Content.ReadAsStringAsync()); answer["relayStatus"] = (int)response.StatusCode; return answer; }
         }
 

@@ -303,7 +303,7 @@ const App = (() => {
     };
     model.onchange = fillEffort; model.value = models.some(m => modelId(m) === cur.model) ? cur.model : ''; fillEffort();
     const mode = h('select', {}, h('option', { value: '' }, '自动（空闲时开始，运行中排队）'), h('option', { value: 'start' }, '开始新回合'), h('option', { value: 'queue' }, '排队'), h('option', { value: 'steer' }, '引导当前回合'));
-    const planAvailable = (o.collaborationModes || []).some(c => /plan/i.test(typeof c === 'string' ? c : c.mode || c.name || c.id || '')) || (o.capabilities || {}).plan === true;
+    const planAvailable = (o.collaborationModes || []).some(c => /plan/i.test(typeof c === 'string' ? c : c.mode || c.name || c.id || ''));
     const plan = h('input', { type: 'checkbox', checked: /plan/i.test(cur.collaborationMode || '') });
     const picks = skills.map(s => ({ name: typeof s === 'string' ? s : s.name, box: h('input', { type: 'checkbox' }), description: s.description || '' })).filter(s => s.name);
     st.panel.replaceChildren(...[

@@ -305,16 +305,8 @@ internal sealed class CodexService : ICodexService
             var row = (list["data"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(q => (string)q["id"] == queueId);
             if (row == null || (bool?)(await Request("thread/queue/delete", new JObject { ["threadId"] = id, ["queuedSubmissionId"] = queueId }).ConfigureAwait(false))["deleted"] != true) { throw new HudException("排队消息已开始或已取消", 409); }
             lock (gate) { queued[(string)row["clientUserMessageId"] ?? ""] = new JObject { ["threadId"] = id, ["queueId"] = queueId, ["clientUserMessageId"] = row["clientUserMessageId"] }; }
-            try
-            {
-                var steered = await Request("turn/steer", new JObject { ["threadId"] = id, ["expectedTurnId"] = turn, ["input"] = row["input"], ["clientUserMessageId"] = row["clientUserMessageId"] }).ConfigureAwait(false);
-                return new JObject { ["turnId"] = steered["turnId"], ["delivery"] = "steer" };
-            }
-            catch (HudException error) when (error.StatusCode == 400)
-            {
-                var started = await Request("turn/start", new JObject { ["threadId"] = id, ["input"] = row["input"], ["clientUserMessageId"] = row["clientUserMessageId"] }, 30000).ConfigureAwait(false);
-                return new JObject { ["turnId"] = started["turn"]?["id"], ["delivery"] = "start" };
-            }
+            var steered = await Request("turn/steer", new JObject { ["threadId"] = id, ["expectedTurnId"] = turn, ["input"] = row["input"], ["clientUserMessageId"] = row["clientUserMessageId"] }).ConfigureAwait(false);
+            return new JObject { ["turnId"] = steered["turnId"], ["delivery"] = "steer" };
         }
         catch (HudException error) when (error.StatusCode != 409)
         {
@@ -326,7 +318,7 @@ internal sealed class CodexService : ICodexService
 
     private async Task<JObject> ReadOptionsAsync(string id)
     {
-        if (await IsChatAsync(id).ConfigureAwait(false)) { return new JObject { ["models"] = new JArray(), ["skills"] = new JArray(), ["collaborationModes"] = new JArray(), ["current"] = new JObject(), ["capabilities"] = new JObject { ["steer"] = true, ["queue"] = false, ["interrupt"] = false, ["attachments"] = false, ["skills"] = false, ["collaborationMode"] = false } }; }
+        if (await IsChatAsync(id).ConfigureAwait(false)) { return new JObject { ["models"] = new JArray(), ["skills"] = new JArray(), ["collaborationModes"] = new JArray(), ["current"] = new JObject(), ["capabilities"] = new JObject() }; }
         await EnsureAsync().ConfigureAwait(false);
         var info = await InfoAsync(id).ConfigureAwait(false) ?? new JObject();
         var models = new JArray(); var modes = new JArray(); var skills = new JArray();
@@ -334,7 +326,7 @@ internal sealed class CodexService : ICodexService
         try { foreach (JObject m in ((await Request("collaborationMode/list", new JObject()).ConfigureAwait(false))["data"] as JArray ?? new JArray()).OfType<JObject>()) { modes.Add(new JObject { ["name"] = m["name"], ["mode"] = m["mode"] }); } } catch { }
         try { foreach (var s in await SkillsAsync((string)info["cwd"]).ConfigureAwait(false)) { skills.Add(new JObject { ["name"] = s["name"], ["description"] = (s["interface"] as JObject)?["shortDescription"] ?? s["shortDescription"] ?? s["description"] }); } } catch { }
         var current = new JObject { ["model"] = info["model"] ?? defaultModel ?? models.FirstOrDefault(m => (bool?)m["isDefault"] == true)?["model"], ["effort"] = info["effort"], ["collaborationMode"] = "default" };
-        return new JObject { ["models"] = models, ["skills"] = skills, ["collaborationModes"] = modes, ["current"] = current, ["capabilities"] = new JObject { ["steer"] = true, ["queue"] = true, ["interrupt"] = true, ["attachments"] = true, ["skills"] = skills.Count > 0, ["collaborationMode"] = modes.Count > 0 } };
+        return new JObject { ["models"] = models, ["skills"] = skills, ["collaborationModes"] = modes, ["current"] = current, ["capabilities"] = new JObject() };
     }
 
     private JObject RespondAction(string threadId, string requestId, JToken answer)
@@ -373,7 +365,7 @@ internal sealed class CodexService : ICodexService
         {
             case "turn/started":
                 lock (gate) { activeTurns[thread] = turnId; }
-                Follow(thread, s => { s["status"] = Waiting(thread) ? "NEED ACTION" : "WORKING"; s["statusDetail"] = "Codex 正在处理"; s["activeTurnId"] = turnId; s["lastActivityAt"] = CodexMapping.Now; });
+                Follow(thread, s => { s["status"] = PendingFor(thread) != null ? "NEED ACTION" : "WORKING"; s["statusDetail"] = "Codex 正在处理"; s["activeTurnId"] = turnId; s["lastActivityAt"] = CodexMapping.Now; });
                 break;
             case "item/started":
             {
@@ -393,7 +385,7 @@ internal sealed class CodexService : ICodexService
                     case "plan": status = "PLANNING"; detail = "正在制定计划"; break;
                     case "mcpToolCall": case "dynamicToolCall": case "webSearch": case "collabAgentToolCall": status = "TOOL"; detail = "正在调用工具"; break;
                 }
-                Follow(thread, s => { if (status != null && !Waiting(thread)) { s["status"] = status; s["statusDetail"] = detail; } s["activeTurnId"] = turnId; s["lastActivityAt"] = CodexMapping.Now; });
+                Follow(thread, s => { if (status != null && PendingFor(thread) == null) { s["status"] = status; s["statusDetail"] = detail; } s["activeTurnId"] = turnId; s["lastActivityAt"] = CodexMapping.Now; });
                 break;
             }
             case "item/completed":
@@ -592,7 +584,6 @@ internal sealed class CodexService : ICodexService
     private Task<JObject> Request(string method, JObject parameters, int timeoutMs = 15000) { return rpc.RequestAsync(method, parameters, timeoutMs, lifetime.Token); }
     private string ActiveTurn(string thread) { lock (gate) { return thread != null && activeTurns.TryGetValue(thread, out string turn) ? turn : null; } }
     private Pending PendingFor(string thread) { lock (gate) { return pending.Values.FirstOrDefault(r => r.ThreadId == thread); } }
-    private bool Waiting(string thread) { return PendingFor(thread) != null; }
     private static JObject NeedAction(Pending request) { return new JObject { ["id"] = request.RequestId, ["requestId"] = request.RequestId, ["threadId"] = request.ThreadId, ["type"] = request.Action["type"], ["detail"] = request.Action["detail"] }; }
     private static string Title(JObject thread) { string title = (string)thread["name"]; if (string.IsNullOrWhiteSpace(title)) { title = ((string)thread["preview"] ?? "").Trim().Split('\n')[0]; } return string.IsNullOrWhiteSpace(title) ? "新会话" : title; }
     private static string Project(string cwd) { return string.IsNullOrEmpty(cwd) ? null : Path.GetFileName(cwd.TrimEnd('\\', '/')); }

@@ -17,7 +17,7 @@ public sealed class DesktopImageCache
     static readonly Regex Link = new Regex(@"(!?)\[[^\]\n]*\]\(\s*(?:<([^>\n]+)>|([^)\s]+))"), Sandbox = new Regex(@"sandbox:[^\s)\]<>""'`]+");
     static readonly Regex Url = new Regex(@"\b[a-z][a-z0-9+.-]*://\S+", RegexOptions.IgnoreCase), BarePath = new Regex(@"(?:[A-Za-z]:)?[\w.~/\\-]*\w\.(?:png|jpe?g|webp)\b", RegexOptions.IgnoreCase);
     readonly string directory; readonly Func<byte[], byte[]> preview; readonly object gate = new object(), importing = new object();
-    readonly Dictionary<string, Entry> entries = new Dictionary<string, Entry>(); readonly HashSet<string> done = new HashSet<string>(), missing = new HashSet<string>(), loaded = new HashSet<string>();
+    readonly HashSet<string> done = new HashSet<string>(), missing = new HashSet<string>(), loaded = new HashSet<string>();
     public DesktopImageCache(string cacheDirectory, Func<byte[], byte[]> preview) { directory = cacheDirectory; this.preview = preview; }
 
     public static bool IsSupportedImageBytes(byte[] bytes, string name)
@@ -133,34 +133,27 @@ public sealed class DesktopImageCache
 
     // Simple cache entry file: header (magic, version, key length, key hash; 24 bytes), key, stream 1 (the body),
     // EOF record, stream 0 (headers), optional key SHA-256, EOF record whose stream_size is stream 0's length.
-    sealed class Entry { public string File, Url; public DateTime Time; public long Length, Start; }
+    sealed class Entry { public string File, Url; public DateTime Time; public long Start; }
     List<Entry> Index()
     {
-        lock (gate)
+        var list = new List<Entry>();
+        if (!Directory.Exists(directory)) { return list; }
+        foreach (string file in Directory.GetFiles(directory, "*_0").Where(f => Regex.IsMatch(Path.GetFileName(f), "^[0-9a-f]{16}_0$")))
         {
-            var seen = new HashSet<string>();
-            if (Directory.Exists(directory))
+            try
             {
-                foreach (string file in Directory.GetFiles(directory, "*_0").Where(f => Regex.IsMatch(Path.GetFileName(f), "^[0-9a-f]{16}_0$")))
+                using (var reader = new BinaryReader(File.OpenRead(file)))
                 {
-                    seen.Add(file); var info = new FileInfo(file); Entry known;
-                    if (entries.TryGetValue(file, out known) && known.Time == info.LastWriteTimeUtc && known.Length == info.Length) { continue; }
-                    var entry = entries[file] = new Entry { File = file, Time = info.LastWriteTimeUtc, Length = info.Length };
-                    try
-                    {
-                        using (var reader = new BinaryReader(File.OpenRead(file)))
-                        {
-                            if (reader.ReadUInt64() != HeadMagic) { continue; }
-                            reader.ReadUInt32(); uint keyLength = reader.ReadUInt32(); reader.BaseStream.Position = RecordSize;
-                            if (keyLength > 0 && keyLength <= 65536 && RecordSize * 3 + keyLength <= info.Length) { string key = Encoding.UTF8.GetString(reader.ReadBytes((int)keyLength)); entry.Url = Unescape(key.Substring(key.LastIndexOf(' ') + 1)); entry.Start = RecordSize + keyLength; }
-                        }
-                    }
-                    catch { }
+                    if (reader.ReadUInt64() != HeadMagic) { continue; }
+                    reader.ReadUInt32(); uint keyLength = reader.ReadUInt32(); reader.BaseStream.Position = RecordSize;
+                    if (keyLength == 0 || keyLength > 65536 || RecordSize * 3 + keyLength > reader.BaseStream.Length) { continue; }
+                    string key = Encoding.UTF8.GetString(reader.ReadBytes((int)keyLength));
+                    list.Add(new Entry { File = file, Time = File.GetLastWriteTimeUtc(file), Url = Unescape(key.Substring(key.LastIndexOf(' ') + 1)), Start = RecordSize + keyLength });
                 }
             }
-            foreach (string gone in entries.Keys.Where(k => !seen.Contains(k)).ToList()) { entries.Remove(gone); }
-            return entries.Values.Where(e => e.Url != null).ToList();
+            catch { }
         }
+        return list;
     }
     static byte[] Body(Entry entry)
     {
