@@ -1,7 +1,9 @@
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
+using CodexHud.Native;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -38,6 +40,17 @@ namespace CodexHud.Tests
                 Assert.DoesNotContain("echo: slow", Hud.Texts(thread));
                 await hud.Post("/api/interrupt", new JObject { ["threadId"] = id }, 409);
                 await hud.Get("/api/thread?id=no-such-thread", 404);
+            }
+        }
+
+        [Fact]
+        public async Task AnErrorWithTextDataFailsOnlyItsRequest()
+        {
+            using (var rpc = new ProcessRpc())
+            {
+                await rpc.StartAsync("node", "-e \"require('readline').createInterface({ input: process.stdin }).on('line', l => { const m = JSON.parse(l); console.log(JSON.stringify(m.method === 'fail' ? { id: m.id, error: { code: -32000, message: 'no', data: 'text' } } : { id: m.id, result: { ok: true } })); })\"", CancellationToken.None);
+                Assert.Equal("no", (await Assert.ThrowsAsync<HudException>(() => rpc.RequestAsync("fail", null, 5000, CancellationToken.None))).Message);
+                Assert.True((bool)(await rpc.RequestAsync("ping", null, 5000, CancellationToken.None))["ok"]);
             }
         }
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using CodexHud.Native;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -55,7 +56,7 @@ namespace CodexHud.Tests
         [Fact]
         public async Task ChatImagesAndSandboxFilesComeFromTheDesktopCache()
         {
-            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Codex", "web", "Codex", "Default", "Cache", "Cache_Data");
+            string cache = Path.Combine(Hud.Home, "config", "Codex", "web", "Codex", "Default", "Cache", "Cache_Data");
             Directory.CreateDirectory(cache);
             byte[] png; using (var bitmap = new Bitmap(20, 20)) using (var stream = new MemoryStream()) { bitmap.Save(stream, ImageFormat.Png); png = stream.ToArray(); }
             CacheEntry(Path.Combine(cache, "0000000000000001_0"), "https://chatgpt.com/backend-api/files/download?sandbox_path=%2Fmnt%2Fdata%2Fchart.png", png);
@@ -75,10 +76,16 @@ namespace CodexHud.Tests
                 var file = await hud.Get("/api/file?id=chat-images&path=" + Uri.EscapeDataString("sandbox:/mnt/data/report.csv"));
                 Assert.Equal("a,b\n1,2\n", Encoding.UTF8.GetString(Convert.FromBase64String((string)file["data"])));
                 await hud.Get("/api/file?id=chat-images&path=" + Uri.EscapeDataString("sandbox:/mnt/data/missing.csv"), 404);
+                await hud.Get("/api/file?id=chat-images&path=" + Uri.EscapeDataString("sandbox:/mnt/data/r"), 404);
 
                 byte[] jpeg; using (var bitmap = new Bitmap(8, 8)) using (var stream = new MemoryStream()) { bitmap.Save(stream, ImageFormat.Jpeg); jpeg = stream.ToArray(); }
                 var upload = new JObject { ["threadId"] = "chat-images", ["name"] = "fake.png", ["size"] = jpeg.Length, ["offset"] = 0, ["final"] = true, ["base64"] = Convert.ToBase64String(jpeg) };
                 Assert.Equal("图片格式与内容不一致", (string)(await hud.Post("/api/attachments", upload, 400))["error"]);
+                var text = new byte[AttachmentStore.ChunkSize + 1];
+                var part = new JObject { ["threadId"] = "chat-images", ["uploadId"] = "", ["name"] = "notes.txt", ["size"] = text.Length, ["offset"] = 0, ["final"] = false, ["base64"] = Convert.ToBase64String(text, 0, AttachmentStore.ChunkSize) };
+                part["uploadId"] = (await hud.Post("/api/attachments", part))["uploadId"];
+                part["offset"] = AttachmentStore.ChunkSize; part["final"] = true; part["base64"] = Convert.ToBase64String(text, AttachmentStore.ChunkSize, 1);
+                Assert.True((bool)(await hud.Post("/api/attachments", part))["complete"]);
             }
         }
 

@@ -1,5 +1,8 @@
+using System.IO;
+using System.Text;
 using System.Threading.Tasks;
 using CodexHud.Native;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,6 +23,27 @@ namespace CodexHud.Tests
                 await Hud.Until(() => (string)hud.Runtime.RelayInfo["status"] == "online");
                 Assert.NotEqual(oldCode, (string)hud.Runtime.RelayInfo["pairCode"]);
                 Assert.Equal(401, (int)(await hud.Phone("GET", "/api/threads", pairCode: oldCode))["relayStatus"]);
+                Assert.Equal(200, (int)(await hud.Phone("GET", "/api/state"))["status"]);
+            }
+        }
+
+        [Fact]
+        public async Task AnAnswerTheRelayCannotTakeIsDroppedAndCommandsGoOn()
+        {
+            using (var hud = new Hud(relay: true, desktop: true))
+            {
+                await hud.Get("/api/threads");
+                // A chat whose page is 20 bytes under the 1 MB the device reads, so the result wrapping it is over what it sends.
+                for (int text = 1000, size = 0, pass = 0; pass < 2; pass++, text += 1024 * 1024 - 20 - size)
+                {
+                    var desktop = JObject.Parse(File.ReadAllText(Hud.DesktopFile));
+                    ((JArray)desktop["threads"]).Add(JObject.FromObject(new { id = "chat-big" + pass, title = "Big", kind = "chatgpt", turns = new[] { new { id = "t1", status = "completed", items = new[] { new { type = "agentMessage", id = "r1", text = new string('x', text) } } } } }));
+                    File.WriteAllText(Hud.DesktopFile, desktop.ToString());
+                    await hud.Post("/api/desktop-refresh", new JObject());
+                    size = Encoding.UTF8.GetByteCount((await hud.Get("/api/thread?id=chat-big" + pass)).ToString(Formatting.None));
+                }
+                hud.Phone("GET", "/api/thread?id=chat-big1");
+                await Task.Delay(1000);
                 Assert.Equal(200, (int)(await hud.Phone("GET", "/api/state"))["status"]);
             }
         }

@@ -14,7 +14,7 @@ namespace CodexHud.Native
 // app's chat threads (AppToolsService) into the same thread list.
 internal sealed class CodexService : ICodexService
 {
-    sealed class Pending { public long RpcId; public string RequestId, Method, ThreadId, TurnId; public JObject Action; public Dictionary<string, JToken> Choices = new Dictionary<string, JToken>(); }
+    sealed class Pending { public long RpcId; public string RequestId, Method, ThreadId, TurnId; public JObject Action; public bool Answered; public Dictionary<string, JToken> Choices = new Dictionary<string, JToken>(); }
     private readonly RuntimeDiscovery discovery = new RuntimeDiscovery();
     private readonly ProcessRpc rpc = new ProcessRpc();
     private readonly AppToolsService appTools;
@@ -346,6 +346,7 @@ internal sealed class CodexService : ICodexService
             result = new JObject { ["answers"] = answers };
         }
         else if (!request.Choices.TryGetValue((string)(values["decision"] ?? values.Properties().FirstOrDefault()?.Value) ?? "", out result)) { throw new HudException("请选择问题提供的选项", 400); }
+        lock (gate) { if (request.Answered) { throw new HudException("请求已处理或已过期", 409); } request.Answered = true; }
         rpc.Respond(request.RpcId, result);
         Resolve(request.RpcId);
         return new JObject { ["ok"] = true };

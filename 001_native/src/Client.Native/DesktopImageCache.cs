@@ -73,7 +73,7 @@ public sealed class DesktopImageCache
     public byte[] ReadFile(JObject conversation, string path)
     {
         string needle = Needle(path ?? "");
-        if (needle.Trim('/').Length == 0 || !Messages(conversation).Any(m => m.Text.Contains(path))) { throw new HudException("文件不存在", 404); }
+        if (needle.Trim('/').Length == 0 || !Messages(conversation).Any(m => Sandbox.Matches(m.Text).Cast<Match>().Any(s => s.Value == path))) { throw new HudException("文件不存在", 404); }
         var body = Index().Where(e => e.Url.Contains(needle)).OrderByDescending(e => e.Time).Select(Body).FirstOrDefault(b => b != null);
         if (body == null) { throw new HudException("电脑端尚未下载此文件，请先在电脑上打开该会话", 404); }
         return body;

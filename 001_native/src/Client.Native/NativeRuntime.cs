@@ -201,11 +201,11 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
                 if (body["queuedSubmissionId"] != null) { RequireOwner(owner); if ((string)body["sendMode"] != "steer" || string.IsNullOrWhiteSpace((string)body["queuedSubmissionId"]) || ((string)body["queuedSubmissionId"]).StartsWith("local-")) { throw new HudException("队列引导参数无效", 400); } }
                 if (!owner) { var target = await EnsureReadAsync(permission, id).ConfigureAwait(false); if ((string)target["source"] != "chatgpt" || !((bool?)permission["chatSend"] == true) || body.Properties().Any(p => p.Name != "threadId" && p.Name != "message" && !(new[] { "attachments", "skillNames" }.Contains(p.Name) && p.Value is JArray array && array.Count == 0))) { throw new HudException("共享聊天仅支持纯文本发送", 403); } }
                 else { ResolveAttachments(body, id); }
-                var commandOperation = body["queuedSubmissionId"] != null ? "steerQueuedMessage" : "sendMessage";
+                body["threadId"] = id; var commandOperation = body["queuedSubmissionId"] != null ? "steerQueuedMessage" : "sendMessage";
                 return NativeResponse.Json(new JObject { ["ok"] = true, ["result"] = await codex.CallAsync(commandOperation, body).ConfigureAwait(false) });
             case "/api/interrupt":
                 RequireMethod(request, "POST"); ValidateId(id); if (!owner) { var target = await EnsureReadAsync(permission, id).ConfigureAwait(false); if ((string)target["source"] != "chatgpt" || !((bool?)permission["chatSend"] == true)) { throw new HudException("forbidden", 403); } }
-                return NativeResponse.Json(new JObject { ["ok"] = true, ["result"] = await codex.CallAsync("interrupt", body).ConfigureAwait(false) });
+                body["threadId"] = id; return NativeResponse.Json(new JObject { ["ok"] = true, ["result"] = await codex.CallAsync("interrupt", body).ConfigureAwait(false) });
             case "/api/queue/cancel": RequireMethod(request, "POST"); RequireOwner(owner); ValidateId(id); return NativeResponse.Json(new JObject { ["ok"] = true, ["result"] = await codex.CallAsync("cancelQueuedMessage", body).ConfigureAwait(false) });
             case "/api/action":
                 RequireMethod(request, "POST"); RequireOwner(owner); ValidateId(id); string requestId = (string)body["requestId"];
@@ -447,7 +447,7 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
             }
         }
         signals.RemoveAll(row => !retained.Contains(row.Value));
-        if (signals.Count > 256) { signals.RemoveAt(signals.Count - 1); }
+        if (signals.Count > 256) { signals.RemoveAt(1); }
     }
     private async Task FlushSignalsAsync()
     {

@@ -168,7 +168,7 @@ namespace CodexHud.Native
             {
                 try { await RequestRelayAsync("result", HttpMethod.Post, pendingResult, token).ConfigureAwait(false); pendingResult = null; backoffMilliseconds = PollDelayMilliseconds; PublishStatus("online"); await Task.Yield(); }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
-                catch (HudException error) when (error.StatusCode == 404 || error.StatusCode == 410) { pendingResult = null; PublishStatus("online"); break; }
+                catch (HudException error) when (error.StatusCode >= 400 && error.StatusCode < 500 && error.StatusCode != 408 && error.StatusCode != 429) { pendingResult = null; PublishStatus("online"); break; }
                 catch (Exception error) { if (token.IsCancellationRequested) return; PublishStatus("offline", error); await Task.Delay(backoffMilliseconds, token).ConfigureAwait(false); backoffMilliseconds = Math.Min(15000, backoffMilliseconds * 2); }
             }
         }

@@ -43,6 +43,7 @@ namespace CodexHud.Native
             lock (gate)
             {
                 if (IsConnected) return;
+                Close();
                 lifetime = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 bool command = executable.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase)
                     || executable.EndsWith(".bat", StringComparison.OrdinalIgnoreCase);
@@ -70,7 +71,8 @@ namespace CodexHud.Native
                     foreach (var entry in environment) process.StartInfo.EnvironmentVariables[entry.Key] = entry.Value ?? string.Empty;
                 }
                 process.Exited += OnExited;
-                if (!process.Start()) throw new InvalidOperationException("无法启动 Codex app-server");
+                try { if (!process.Start()) throw new InvalidOperationException("无法启动 Codex app-server"); }
+                catch { Close(); throw; }
                 ReadLoopAsync(process, process.StandardOutput, lifetime.Token);
                 ReadErrorsAsync(process.StandardError, lifetime.Token);
             }
@@ -191,7 +193,7 @@ namespace CodexHud.Native
 
         private static int RpcStatus(JToken error)
         {
-            int? status = (int?)error?["data"]?["statusCode"] ?? (int?)error?["data"]?["status"] ?? (int?)error?["code"];
+            int? status = (int?)(error?["data"] as JObject)?["statusCode"] ?? (int?)(error?["data"] as JObject)?["status"] ?? (int?)error?["code"];
             return status >= 400 && status < 600 ? status.Value : 400;
         }
 
