@@ -16,8 +16,8 @@ namespace CodexHud.Native
         public string Notice { get; private set; } = "桌面聊天尚未连接";
         public AppToolsService(RuntimeDiscovery discovery){this.discovery=discovery;rpc.Disconnected+=_=>Connected=false;}
         public bool IsAvailable{get{return context!=null;}} public bool Installed{get{return FindServer()!=null;}} public bool Connected{get;private set;} public JArray Rows{get{return rows;}}
-        public bool IsChat(string id){var b=rows;return b!=null&&b.OfType<JObject>().Any(row=>(string)row["id"]==id&&(string)row["kind"]=="chatgpt");}
-        public bool IsDesktopWork(string id){var b=rows;return b!=null&&b.OfType<JObject>().Any(row=>(string)row["id"]==id&&(string)row["kind"]=="codex");}
+        public bool IsChat(string id){var list=rows;return list!=null&&list.OfType<JObject>().Any(row=>(string)row["id"]==id&&(string)row["kind"]=="chatgpt");}
+        public bool IsDesktopWork(string id){var list=rows;return list!=null&&list.OfType<JObject>().Any(row=>(string)row["id"]==id&&(string)row["kind"]=="codex");}
         public void SetContext(JObject value){var pipe=(string)value?["pipePath"]??(string)value?["appToolsPipePath"];var thread=(string)value?["threadId"];if(string.IsNullOrEmpty(pipe)||string.IsNullOrEmpty(thread)||pipe.IndexOf('\0')>=0||thread.Length>200)return;
             if(context!=null&&(string)context["pipePath"]==pipe&&(string)context["threadId"]==thread)return; contextVersion++;rpc.Close();context=new JObject{["pipePath"]=pipe,["threadId"]=thread};tools=new JArray();checkedAt=0;lock(refreshes)refreshes.Clear();imageReturn=null;Connected=false;Notice="正在重新连接桌面聊天";
         }
@@ -67,14 +67,13 @@ namespace CodexHud.Native
         }
         public async Task<JObject> ReadAsync(string id,string cursor,CancellationToken token){
             try{
-                var now=DateTimeOffset.UtcNow;
+                var now=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 HistoryRefresh currentRefresh=null;
                 if(cursor==null&&IsChat(id)){
-                    var refreshLimit=now.ToUnixTimeMilliseconds();
                     lock(refreshes)refreshes.TryGetValue(id,out currentRefresh);
-                    if((currentRefresh==null||refreshLimit-currentRefresh.At>=(currentRefresh.Active?5000:15000))&&refreshLimit-lastHistoryRefresh>=5000){
-                        lastHistoryRefresh=refreshLimit;
-                        if(currentRefresh==null)currentRefresh=new HistoryRefresh();currentRefresh.At=refreshLimit;
+                    if((currentRefresh==null||now-currentRefresh.At>=(currentRefresh.Active?5000:15000))&&now-lastHistoryRefresh>=5000){
+                        lastHistoryRefresh=now;
+                        if(currentRefresh==null)currentRefresh=new HistoryRefresh();currentRefresh.At=now;
                         lock(refreshes){refreshes[id]=currentRefresh;while(refreshes.Count>32)refreshes.Remove(refreshes.Keys.First());}
                         try{await CallAsync("set_thread_read_state",new JObject{["threadId"]=id,["source"]="chatgpt",["read"]=true},token).ConfigureAwait(false);}catch{}
                     }

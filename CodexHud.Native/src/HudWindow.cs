@@ -295,8 +295,8 @@ namespace CodexHud.Native
             settings["viewMode"] = mode;
             if (webView.CoreWebView2 != null)
             {
-                var box = new JObject { ["mode"] = mode, ["side"] = settings.Value<string>("dockSide") ?? "right" };
-                await webView.CoreWebView2.ExecuteScriptAsync("if(typeof applyView==='function')applyView(" + box.ToString(Formatting.None) + ");");
+                var view = new JObject { ["mode"] = mode, ["side"] = settings.Value<string>("dockSide") ?? "right" };
+                await webView.CoreWebView2.ExecuteScriptAsync("if(typeof applyView==='function')applyView(" + view.ToString(Formatting.None) + ");");
             }
             ApplyWindowMode(mode);
             await SaveSettings();
@@ -354,15 +354,15 @@ namespace CodexHud.Native
                 settings["y"] = Top;
                 return;
             }
-            var distances = new[] { new { Side = "left", Distance = Math.Abs(Left - area.Left) }, new { Side = "right", Distance = Math.Abs(area.Right - Right) }, new { Side = "top", Distance = Math.Abs(Top - area.Top) } }.OrderBy(x => x.Distance).First();
-            if (distances.Distance <= ScalePixels(52))
+            var nearest = new[] { new { Side = "left", Distance = Math.Abs(Left - area.Left) }, new { Side = "right", Distance = Math.Abs(area.Right - Right) }, new { Side = "top", Distance = Math.Abs(Top - area.Top) } }.OrderBy(x => x.Distance).First();
+            if (nearest.Distance <= ScalePixels(52))
             {
-                settings["dockSide"] = distances.Side;
-                if (distances.Side == "left") SetDesktopLocation(area.Left, Math.Max(area.Top, Math.Min(Top, area.Bottom - Height)));
-                else if (distances.Side == "right") SetDesktopLocation(area.Right - Width, Math.Max(area.Top, Math.Min(Top, area.Bottom - Height)));
+                settings["dockSide"] = nearest.Side;
+                if (nearest.Side == "left") SetDesktopLocation(area.Left, Math.Max(area.Top, Math.Min(Top, area.Bottom - Height)));
+                else if (nearest.Side == "right") SetDesktopLocation(area.Right - Width, Math.Max(area.Top, Math.Min(Top, area.Bottom - Height)));
                 else SetDesktopLocation(Math.Max(area.Left, Math.Min(Left, area.Right - Width)), area.Top);
-                settings["dockX"] = distances.Side == "top" ? Left + (Width - ScalePixels(78)) / 2 : Left;
-                settings["dockY"] = distances.Side == "top" ? Top : Top + (Height - ScalePixels(59)) / 2;
+                settings["dockX"] = nearest.Side == "top" ? Left + (Width - ScalePixels(78)) / 2 : Left;
+                settings["dockY"] = nearest.Side == "top" ? Top : Top + (Height - ScalePixels(59)) / 2;
                 settings["viewMode"] = "docked";
             }
             else

@@ -137,10 +137,10 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
                 {
                     try { var queued = await codex.CallAsync("readQueuedMessages", new JObject { ["threadId"] = id }).ConfigureAwait(false); ((JObject)response).Merge(queued); } catch { response["queueAvailable"] = false; }
                 }
-                var relayTask = mobile.ForThread(id);
-                if (relayTask != null)
+                var pendingAction = mobile.ForThread(id);
+                if (pendingAction != null)
                 {
-                    if (owner) { response["thread"]["pendingAction"] = relayTask.DeepClone(); }
+                    if (owner) { response["thread"]["pendingAction"] = pendingAction.DeepClone(); }
                     response["thread"]["status"] = "NEED ACTION";
                 }
                 if ((string)response["thread"]?["source"] == "codex") { response["imageCacheNotice"] = images.SyncCodexImages(attachments, response, (string)response["thread"]?["cwd"]); }
@@ -213,7 +213,7 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
                 return NativeResponse.Json(await codex.CallAsync("respondAction", body).ConfigureAwait(false));
             case "/api/file":
                 RequireMethod(request, "GET"); var fileContext=await EnsureReadAsync(permission,id).ConfigureAwait(false); if(!owner&&!((bool?)permission["fileDownload"]==true)){throw new HudException("forbidden",403);} string path=request.Query("path");
-                if(path?.StartsWith("sandbox:")??false){RequireOwner(owner);var conversation=(JObject)await codex.CallAsync("readConversation",new JObject{["threadId"]=id}).ConfigureAwait(false);var bytes=images.ReadFile(conversation,path);int childOffset;if(!int.TryParse(request.Query("offset")??"0",out childOffset)||childOffset<0||childOffset>bytes.Length){throw new HudException("附件读取位置无效",400);}int childChunk=Math.Min(196608,bytes.Length-childOffset);return NativeResponse.Json(new JObject{["name"]=(Path.GetFileName(path)),["mime"]="application/octet-stream",["size"]=bytes.Length,["offset"]=childOffset,["data"]=Convert.ToBase64String(bytes,childOffset,childChunk),["nextOffset"]=childOffset+childChunk,["done"]=childOffset+childChunk==bytes.Length});}
+                if(path?.StartsWith("sandbox:")??false){RequireOwner(owner);var conversation=(JObject)await codex.CallAsync("readConversation",new JObject{["threadId"]=id}).ConfigureAwait(false);var bytes=images.ReadFile(conversation,path);int fileOffset;if(!int.TryParse(request.Query("offset")??"0",out fileOffset)||fileOffset<0||fileOffset>bytes.Length){throw new HudException("附件读取位置无效",400);}int fileChunk=Math.Min(196608,bytes.Length-fileOffset);return NativeResponse.Json(new JObject{["name"]=(Path.GetFileName(path)),["mime"]="application/octet-stream",["size"]=bytes.Length,["offset"]=fileOffset,["data"]=Convert.ToBase64String(bytes,fileOffset,fileChunk),["nextOffset"]=fileOffset+fileChunk,["done"]=fileOffset+fileChunk==bytes.Length});}
                 return NativeResponse.Json(ReadProjectFile(request, fileContext));
         }
         throw new HudException("not found", 404);
@@ -418,8 +418,8 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
     }
     private async Task SignalAsync(string id)
     {
-        var child = mobile.ForThread(id);
-        var state = child == null ? ((string)State["threadId"] == id ? NotificationState(State) : new JObject()) : new JObject { ["status"] = "NEED ACTION", ["requestId"] = child["requestId"] };
+        var pendingAction = mobile.ForThread(id);
+        var state = pendingAction == null ? ((string)State["threadId"] == id ? NotificationState(State) : new JObject()) : new JObject { ["status"] = "NEED ACTION", ["requestId"] = pendingAction["requestId"] };
         lock (signalsLock)
         {
             var previous = signals.LastOrDefault(row => row.Key == id);

@@ -20,9 +20,9 @@ namespace CodexHud.Native
         private sealed class HttpResult { public int Status; public JToken Body; }
         private static readonly Dictionary<string, HashSet<string>> AllowedCommands = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal)
         {
-            ["/api/desktop-refresh"] = Methods("POST"), ["/api/file"] = Methods("GET"), ["/api/account-projects"] = Methods("GET"), ["/api/chat-images"] = Methods("GET"),
-            ["/api/state"] = Methods("GET"), ["/api/threads"] = Methods("GET", "POST"), ["/api/thread"] = Methods("GET"), ["/api/send"] = Methods("POST"),
-            ["/api/interrupt"] = Methods("POST"), ["/api/options"] = Methods("GET"), ["/api/attachments"] = Methods("POST"), ["/api/action"] = Methods("POST"), ["/api/queue/cancel"] = Methods("POST")
+            ["/api/desktop-refresh"] = Set("POST"), ["/api/file"] = Set("GET"), ["/api/account-projects"] = Set("GET"), ["/api/chat-images"] = Set("GET"),
+            ["/api/state"] = Set("GET"), ["/api/threads"] = Set("GET", "POST"), ["/api/thread"] = Set("GET"), ["/api/send"] = Set("POST"),
+            ["/api/interrupt"] = Set("POST"), ["/api/options"] = Set("GET"), ["/api/attachments"] = Set("POST"), ["/api/action"] = Set("POST"), ["/api/queue/cancel"] = Set("POST")
         };
         private const int MaximumBodyBytes = 1024 * 1024;
         private const int PollDelayMilliseconds = 3000;
@@ -501,16 +501,16 @@ namespace CodexHud.Native
             Uri uri;
             if (!Uri.TryCreate(new Uri("http://hud.local"), path, out uri) || uri.Host != "hud.local" || !string.IsNullOrEmpty(uri.Fragment)) throw new HudException("命令路径或方法不支持", 400);
             if (!AllowedCommands.TryGetValue(uri.AbsolutePath, out var methods) || !methods.Contains(method ?? "")) throw new HudException("命令路径或方法不支持", 400);
-            var allowedQuery = Methods();
+            var allowedQuery = Set();
             switch (uri.AbsolutePath)
             {
-                case "/api/chat-images": allowedQuery = Methods("threadId", "imageId", "offset"); break;
-                case "/api/file": allowedQuery = Methods("path", "offset", "threadId"); break;
-                case "/api/threads": allowedQuery = Methods("cursor"); break;
-                case "/api/thread": allowedQuery = Methods("id", "cursor", "revision"); break;
-                case "/api/options": allowedQuery = Methods("threadId"); break;
+                case "/api/chat-images": allowedQuery = Set("threadId", "imageId", "offset"); break;
+                case "/api/file": allowedQuery = Set("path", "offset", "threadId"); break;
+                case "/api/threads": allowedQuery = Set("cursor"); break;
+                case "/api/thread": allowedQuery = Set("id", "cursor", "revision"); break;
+                case "/api/options": allowedQuery = Set("threadId"); break;
             }
-            var seenQuery = Methods();
+            var seenQuery = Set();
             foreach (var part in uri.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int separator = part.IndexOf('=');
@@ -547,7 +547,7 @@ namespace CodexHud.Native
         {
             var result = new JObject();
             var status = StringToken(value?["status"]);
-            if (Methods("WORKING", "RESPONDING", "THINKING", "RUNNING", "EDITING", "READY", "IDLE", "DONE", "STOPPED", "ERROR", "FAILED", "NEED ACTION").Contains(status ?? "")) result["status"] = status;
+            if (Set("WORKING", "RESPONDING", "THINKING", "RUNNING", "EDITING", "READY", "IDLE", "DONE", "STOPPED", "ERROR", "FAILED", "NEED ACTION").Contains(status ?? "")) result["status"] = status;
             foreach (var key in new[] { "turnId", "requestId" })
             {
                 var current = StringToken(value?[key]);
@@ -561,7 +561,7 @@ namespace CodexHud.Native
         {
             var type = StringToken(value?["type"]);
             var id = StringToken(value?["eventId"]);
-            if (!Methods("quota_snapshot", "connection_state", "new_reply", "queue_started", "queue_failed", "queue_cancelled").Contains(type ?? "") || !Regex.IsMatch(id ?? "", "^[A-Za-z0-9_-]{1,200}$")) return null;
+            if (!Set("quota_snapshot", "connection_state", "new_reply", "queue_started", "queue_failed", "queue_cancelled").Contains(type ?? "") || !Regex.IsMatch(id ?? "", "^[A-Za-z0-9_-]{1,200}$")) return null;
             var result = new JObject { ["type"] = type, ["eventId"] = id };
             if (value["accountKey"] != null)
             {
@@ -586,8 +586,8 @@ namespace CodexHud.Native
                 if (!quota.HasValues) return null;
                 result["quota"] = quota;
             }
-            if (Methods("new_reply", "queue_started", "queue_failed", "queue_cancelled").Contains(type) && result["threadId"] == null) return null;
-            if (Methods("queue_started", "queue_failed", "queue_cancelled").Contains(type) && result["queueId"] == null && result["clientUserMessageId"] == null) return null;
+            if (Set("new_reply", "queue_started", "queue_failed", "queue_cancelled").Contains(type) && result["threadId"] == null) return null;
+            if (Set("queue_started", "queue_failed", "queue_cancelled").Contains(type) && result["queueId"] == null && result["clientUserMessageId"] == null) return null;
             return result;
         }
 
@@ -602,7 +602,7 @@ namespace CodexHud.Native
             return !TryNumber(token, out var value) || value < int.MinValue || value > int.MaxValue ? fallback : (int)value;
         }
 
-        private static HashSet<string> Methods(params string[] values) { return new HashSet<string>(values, StringComparer.Ordinal); }
+        private static HashSet<string> Set(params string[] values) { return new HashSet<string>(values, StringComparer.Ordinal); }
         private static bool BooleanToken(JToken value) { return value != null && value.Type == JTokenType.Boolean && value.Value<bool>(); }
         private static string StringToken(JToken value) { return value != null && value.Type == JTokenType.String ? value.Value<string>() : null; }
         private static bool Identifier(string value) { return Regex.IsMatch(value ?? "", "^[a-zA-Z0-9-]{1,200}$"); }

@@ -33,12 +33,12 @@ namespace CodexHud.Wpf
                     BitmapSource resized = firstFrame;
                     if (targetWidth != originalWidth || targetHeight != originalHeight)
                         resized = new TransformedBitmap(firstFrame, new System.Windows.Media.ScaleTransform(targetWidth / (double)originalWidth, targetHeight / (double)originalHeight));
-                    var bgraBitmap = new FormatConvertedBitmap(resized, System.Windows.Media.PixelFormats.Bgr32, null, 0);
-                    bgraBitmap.Freeze();
+                    var bgrBitmap = new FormatConvertedBitmap(resized, System.Windows.Media.PixelFormats.Bgr32, null, 0);
+                    bgrBitmap.Freeze();
                     using (var output = new MemoryStream())
                     {
                         var jpeg = new JpegBitmapEncoder { QualityLevel = 82 };
-                        jpeg.Frames.Add(BitmapFrame.Create(bgraBitmap));
+                        jpeg.Frames.Add(BitmapFrame.Create(bgrBitmap));
                         jpeg.Save(output);
                         if (output.Length <= MaximumOutputBytes) return output.ToArray();
                     }
