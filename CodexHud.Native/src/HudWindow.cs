@@ -37,7 +37,7 @@ namespace CodexHud.Native
             StartPosition = FormStartPosition.Manual;
             AutoScaleMode = AutoScaleMode.None;
             BackColor = Color.FromArgb(9, 13, 21);
-            Opacity = Math.Max(0.35, Math.Min(1, (double)(settings.Value<double?>("opacity") ?? 0.94)));
+            Opacity = Math.Max(0.35, Math.Min(1, settings.Value<double?>("opacity") ?? 0.94));
             ApplyWindowMode(settings.Value<string>("viewMode") ?? "compact");
             ApplySavedLocation();
             SizeChanged += (_, __) => ApplyRoundedRegion();

@@ -135,7 +135,7 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
                 if (!CanRead(permission, response["thread"] as JObject)) { throw new HudException("forbidden", 403); }
                 if (owner && string.IsNullOrEmpty(request.Query("cursor")) && (string)response["thread"]?["source"] != "chatgpt")
                 {
-                    try { var queued = await codex.CallAsync("readQueuedMessages", new JObject { ["threadId"] = id }).ConfigureAwait(false); ((JObject)response).Merge(queued); } catch { response["queueAvailable"] = false; }
+                    try { var queued = await codex.CallAsync("readQueuedMessages", new JObject { ["threadId"] = id }).ConfigureAwait(false); response.Merge(queued); } catch { response["queueAvailable"] = false; }
                 }
                 var pendingAction = mobile.ForThread(id);
                 if (pendingAction != null)
@@ -209,11 +209,11 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
             case "/api/queue/cancel": RequireMethod(request, "POST"); RequireOwner(owner); ValidateId(id); return NativeResponse.Json(new JObject { ["ok"] = true, ["result"] = await codex.CallAsync("cancelQueuedMessage", body).ConfigureAwait(false) });
             case "/api/action":
                 RequireMethod(request, "POST"); RequireOwner(owner); ValidateId(id); string requestId = (string)body["requestId"];
-                if (requestId?.StartsWith("mobile-") == true) { var handled = mobile.Answer(id, requestId, body["answer"] as JObject); return NativeResponse.Json(handled); }
+                if (requestId?.StartsWith("mobile-") == true) { return NativeResponse.Json(mobile.Answer(id, requestId, body["answer"] as JObject)); }
                 return NativeResponse.Json(await codex.CallAsync("respondAction", body).ConfigureAwait(false));
             case "/api/file":
                 RequireMethod(request, "GET"); var fileContext=await EnsureReadAsync(permission,id).ConfigureAwait(false); if(!owner&&!((bool?)permission["fileDownload"]==true)){throw new HudException("forbidden",403);} string path=request.Query("path");
-                if(path?.StartsWith("sandbox:")??false){RequireOwner(owner);var conversation=(JObject)await codex.CallAsync("readConversation",new JObject{["threadId"]=id}).ConfigureAwait(false);var bytes=images.ReadFile(conversation,path);int fileOffset;if(!int.TryParse(request.Query("offset")??"0",out fileOffset)||fileOffset<0||fileOffset>bytes.Length){throw new HudException("附件读取位置无效",400);}int fileChunk=Math.Min(196608,bytes.Length-fileOffset);return NativeResponse.Json(new JObject{["name"]=(Path.GetFileName(path)),["mime"]="application/octet-stream",["size"]=bytes.Length,["offset"]=fileOffset,["data"]=Convert.ToBase64String(bytes,fileOffset,fileChunk),["nextOffset"]=fileOffset+fileChunk,["done"]=fileOffset+fileChunk==bytes.Length});}
+                if(path?.StartsWith("sandbox:")??false){RequireOwner(owner);var conversation=(JObject)await codex.CallAsync("readConversation",new JObject{["threadId"]=id}).ConfigureAwait(false);var bytes=images.ReadFile(conversation,path);int fileOffset;if(!int.TryParse(request.Query("offset")??"0",out fileOffset)||fileOffset<0||fileOffset>bytes.Length){throw new HudException("附件读取位置无效",400);}int fileChunk=Math.Min(AttachmentStore.ChunkSize,bytes.Length-fileOffset);return NativeResponse.Json(new JObject{["name"]=(Path.GetFileName(path)),["mime"]="application/octet-stream",["size"]=bytes.Length,["offset"]=fileOffset,["data"]=Convert.ToBase64String(bytes,fileOffset,fileChunk),["nextOffset"]=fileOffset+fileChunk,["done"]=fileOffset+fileChunk==bytes.Length});}
                 return NativeResponse.Json(ReadProjectFile(request, fileContext));
         }
         throw new HudException("not found", 404);
@@ -314,7 +314,7 @@ public sealed class NativeRuntime : IHudRuntime, IDisposable
             long offset;
             if (!long.TryParse(request.Query("offset") ?? "0", out offset) || offset < 0 || offset > file.Length) { throw new HudException("读取位置无效", 400); }
             file.Position = offset;
-            var buffer = new byte[(int)Math.Min(192 * 1024, file.Length - offset)];
+            var buffer = new byte[(int)Math.Min(AttachmentStore.ChunkSize, file.Length - offset)];
             int count = file.Read(buffer, 0, buffer.Length);
             bool done = offset + count >= file.Length;
             return new JObject { ["name"] = Path.GetFileName(fullPath), ["mime"] = "application/octet-stream", ["size"] = file.Length, ["offset"] = offset, ["data"] = Convert.ToBase64String(buffer, 0, count), ["nextOffset"] = offset + count, ["done"] = done };

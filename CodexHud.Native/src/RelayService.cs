@@ -145,8 +145,7 @@ namespace CodexHud.Native
                             await pollWake.WaitAsync(realtimeReady ? 15000 : PollDelayMilliseconds, token).ConfigureAwait(false);
                             continue;
                         }
-                        var outcome = await ExecuteCommandAsync(incoming, token).ConfigureAwait(false);
-                        pendingResult = outcome;
+                        pendingResult = await ExecuteCommandAsync(incoming, token).ConfigureAwait(false);
                         await DeliverResultAsync(token).ConfigureAwait(false);
                     }
                 }
@@ -176,8 +175,7 @@ namespace CodexHud.Native
         private async Task<JObject> ExecuteCommandAsync(JToken value, CancellationToken token)
         {
             var command = value as JObject;
-            var idToken = command?["id"];
-            var id = StringToken(idToken);
+            var id = StringToken(command?["id"]);
             if (string.IsNullOrEmpty(id) || id.Length > 200) return Result(id ?? "", 400, new JObject { ["error"] = "命令 id 无效" });
             try
             {
@@ -422,8 +420,7 @@ namespace CodexHud.Native
         private static HttpClient CreateHttpClient(bool loopback)
         {
             var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = !loopback, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
-            var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
-            return client;
+            return new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         }
 
         private static async Task<HttpResult> SendHttpAsync(HttpClient client, HttpRequestMessage request, int timeout, CancellationToken token)

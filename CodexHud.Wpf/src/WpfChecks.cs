@@ -42,7 +42,7 @@ namespace CodexHud.Wpf {
             var output=TrialProgram.CheckOutput??Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"..","..","..","..","docs"));
             Directory.CreateDirectory(output); using(var stream=File.Create(Path.Combine(output,"wpf-settings.png"))) encoder.Save(stream);
             if(runtime.Subscribers!=1) throw new Exception("Duplicate settings subscription");
-            var settingsScroll=(ScrollViewer)view; var vertical=new ScrollBar(); vertical.Style=(Style)settingsScroll.Resources[typeof(ScrollBar)]; vertical.ApplyTemplate();
+            var vertical=new ScrollBar(); vertical.Style=(Style)scroll.Resources[typeof(ScrollBar)]; vertical.ApplyTemplate();
             if(vertical.Width!=6 || vertical.Template.FindName("PART_Track",vertical)==null) throw new Exception("Native slim scroll track missing");
             Children<Slider>(view).First().Value=.55; await Task.Delay(50);
             if(runtime.Settings.Value<double>("opacity")!=.55 || runtime.Saves==0) throw new Exception("Opacity persistence failed");
